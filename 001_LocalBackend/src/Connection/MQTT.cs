@@ -8,7 +8,6 @@ using Model;
 using Model.Helper;
 using Model.Helper.Mqtt;
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Protocol;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
@@ -20,7 +19,7 @@ namespace LocalBackend.Connection
         private readonly JsonSerializerSettings _serializerSettings;
         private readonly IConfiguration _configuration;
         public PrintJobEventHandler PrintJobEventHandler { get; set; } = new PrintJobEventHandler();
-        public static MqttFactory MqttFactory { get; set; } = new MqttFactory();
+        public static MqttClientFactory MqttFactory { get; set; } = new MqttClientFactory();
 
         /// <summary>
         /// Static client shared by all instances and by the reconnect loop.

@@ -1,0 +1,8 @@
+namespace Model
+{
+    public class PrinterGroup
+    {
+        public int PrinterGroupId { get; set; }
+        public List<JobFile>? JobFiles { get; set; }
+    }
+}
