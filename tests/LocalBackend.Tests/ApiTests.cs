@@ -24,7 +24,7 @@ namespace LocalBackend.Tests
         }
 
         [Fact]
-        public async Task FilamentStoreListsAndResizesPositions()
+        public async Task FilamentStoreListsResizesAndDeletesPositions()
         {
             var store = App.Add(new FilamentStore { FilamentStorePositions = new() { new() { Position = 1 }, new() { Position = 2 } } });
             var spool = App.Add(new FilamentSpool { FilamentType = new() { Color = "red" }, FilamentStorePositionId = store.FilamentStorePositions[1].FilamentStorePositionId });
@@ -43,22 +43,20 @@ namespace LocalBackend.Tests
 
             await App.Http.PutAsJsonAsync(url, new FilamentStore { FilamentStoreId = store.FilamentStoreId, FilamentStorePositionsCount = 1 });
             Assert.Equal(new[] { 1 }, (await Stored()).FilamentStorePositions!.Select(x => x.Position));
-            using var context = new DataContext();
-            Assert.Null(context.FilamentSpools.Find(spool.FilamentSpoolId)!.FilamentStorePositionId);
-        }
+            using (var context = new DataContext())
+            {
+                Assert.Null(context.FilamentSpools.Find(spool.FilamentSpoolId)!.FilamentStorePositionId);
+                context.FilamentSpools.Find(spool.FilamentSpoolId)!.FilamentStorePositionId = store.FilamentStorePositions[0].FilamentStorePositionId;
+                context.SaveChanges();
+            }
 
-        [Fact]
-        public async Task FilamentStoreDeleteUnlinksSpoolsAndRemovesPositions()
-        {
-            var store = App.Add(new FilamentStore { FilamentStorePositions = new() { new() { Position = 1 } } });
-            var spool = App.Add(new FilamentSpool { FilamentStorePositionId = store.FilamentStorePositions[0].FilamentStorePositionId });
-
-            (await App.Http.DeleteAsync($"api/filamentstores/{store.FilamentStoreId}")).EnsureSuccessStatusCode();
-
-            using var context = new DataContext();
-            Assert.Null(context.FilamentSpools.Find(spool.FilamentSpoolId)!.FilamentStorePositionId);
-            Assert.Empty(context.FilamentStorePositions.Where(x => x.FilamentStoreId == store.FilamentStoreId));
-            Assert.Null(context.FilamentStores.Find(store.FilamentStoreId));
+            (await App.Http.DeleteAsync(url)).EnsureSuccessStatusCode();
+            using (var context = new DataContext())
+            {
+                Assert.Null(context.FilamentSpools.Find(spool.FilamentSpoolId)!.FilamentStorePositionId);
+                Assert.Empty(context.FilamentStorePositions.Where(x => x.FilamentStoreId == store.FilamentStoreId));
+                Assert.Null(context.FilamentStores.Find(store.FilamentStoreId));
+            }
         }
 
         [Fact]
