@@ -5,6 +5,8 @@ using Entity;
 using LocalBackend.Connection;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
+using Model;
+using Model.Helper;
 using MQTTnet;
 using MQTTnet.Protocol;
 using Newtonsoft.Json;
@@ -68,6 +70,14 @@ namespace LocalBackend.Tests
         public static async Task Publish(string topic, object payload)
         {
             await Client.PublishStringAsync(topic, payload as string ?? JsonConvert.SerializeObject(payload));
+        }
+
+        /// <summary>
+        /// A printer's status message, as a printer publishes it.
+        /// </summary>
+        public static Task Status(Printer printer, PrinterState status, double nozzle = 0)
+        {
+            return Publish($"printer/{printer.PrinterId}/status", new PrinterJobState { PrinterId = printer.PrinterId, Status = status, Nozzle = nozzle });
         }
 
         /// <summary>

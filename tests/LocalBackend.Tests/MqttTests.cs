@@ -90,14 +90,13 @@ namespace LocalBackend.Tests
             var spool = App.Add(new FilamentSpool { WeightNew = 1000, FilamentType = new() { Cost = 20m } });
             var scale = App.Add(new FilamentScale { Description = "job", FilamentSpoolId = spool.FilamentSpoolId });
             var printer = App.Add(new Printer { FilamentScaleId = scale.FilamentScaleId });
-            var topic = $"printer/{printer.PrinterId}/status";
             MQTT.ScalePuffer["job"] = new(new[] { new ScaleDataPuffer { TimeStamp = DateTime.Now, Value = 800 } });
 
-            await App.Publish(topic, new PrinterJobState { PrinterId = printer.PrinterId });
-            await App.Publish(topic, new PrinterJobState { PrinterId = printer.PrinterId, Status = PrinterState.Printing });
+            await App.Status(printer, 0);
+            await App.Status(printer, PrinterState.Printing);
             var started = JsonConvert.DeserializeObject<PrintJobLog>(await App.Message($"printJobLog/{printer.PrinterId}"))!;
             MQTT.ScalePuffer["job"].Enqueue(new ScaleDataPuffer { TimeStamp = DateTime.Now, Value = 700 });
-            await App.Publish(topic, new PrinterJobState { PrinterId = printer.PrinterId, Status = PrinterState.Finish });
+            await App.Status(printer, PrinterState.Finish);
             var finished = JsonConvert.DeserializeObject<PrintJobLog>(await App.Message($"printJobLog/{printer.PrinterId}", 2))!;
 
             Assert.Equal((800m, spool.FilamentSpoolId, 0), (started.FilamentStart, started.FilamentSpoolId, started.IsFinished));
@@ -105,7 +104,7 @@ namespace LocalBackend.Tests
             Assert.Equal((700m, 2m, 1), (finished.FilamentEnd, finished.CostFilament, finished.IsFinished));
             Assert.NotNull(finished.TimeEnd);
 
-            await App.Publish(topic, new PrinterJobState { PrinterId = printer.PrinterId, Status = PrinterState.Printing });
+            await App.Status(printer, PrinterState.Printing);
             await App.Until(() =>
             {
                 using var context = new DataContext();

@@ -15,11 +15,6 @@ namespace LocalBackend.Tests
             return (new TasmotaPlug(port), App.Add(new Power { Ip = "127.0.0.1:" + port }));
         }
 
-        private static Task Status(Printer printer, PrinterState status, double nozzle = 0)
-        {
-            return App.Publish($"printer/{printer.PrinterId}/status", new PrinterJobState { PrinterId = printer.PrinterId, Status = status, Nozzle = nozzle });
-        }
-
         private static double Total(Power power)
         {
             return DataCenter.Power.TryGetValue(power.PowerId, out var data) ? data.State.StatusSNS!.ENERGY!.Total : -1;
@@ -40,12 +35,12 @@ namespace LocalBackend.Tests
             var printer = App.Add(new Printer { PowerId = power.PowerId });
             await App.Until(() => Total(power) >= 0);
 
-            await Status(printer, PrinterState.Finish);
-            await Status(printer, PrinterState.Printing);
+            await App.Status(printer, PrinterState.Finish);
+            await App.Status(printer, PrinterState.Printing);
             await App.Message($"printJobLog/{printer.PrinterId}");
             var start = Total(power);
             await App.Until(() => Total(power) > start);
-            await Status(printer, PrinterState.Finish);
+            await App.Status(printer, PrinterState.Finish);
             await App.Message($"printJobLog/{printer.PrinterId}", 2);
 
             using var context = new DataContext();
@@ -60,17 +55,17 @@ namespace LocalBackend.Tests
             var (plug, power) = Plug();
             var printer = App.Add(new Printer { PowerId = power.PowerId, PowerAutoOff = 1, PowerAutoOffTemp = 50 });
 
-            await Status(printer, PrinterState.Printing, 200);
-            await Status(printer, PrinterState.Finish, 60);
-            await Status(printer, PrinterState.Finish, 50);
-            await Status(printer, PrinterState.Finish, 50);
+            await App.Status(printer, PrinterState.Printing, 200);
+            await App.Status(printer, PrinterState.Finish, 60);
+            await App.Status(printer, PrinterState.Finish, 50);
+            await App.Status(printer, PrinterState.Finish, 50);
             await App.Processed();
             Assert.True(plug.IsOn);
 
-            await Status(printer, PrinterState.Finish, 49);
+            await App.Status(printer, PrinterState.Finish, 49);
             await App.Processed();
             Assert.True(plug.IsOn);
-            await Status(printer, PrinterState.Finish, 49);
+            await App.Status(printer, PrinterState.Finish, 49);
             await App.Until(() => !plug.IsOn);
             Assert.False(MQTT.PowerOffTricker.ContainsKey(printer.PrinterId));
         }
