@@ -67,6 +67,8 @@ namespace LocalBackend.Tests
             Assert.True(plug.IsOn);
             await App.Status(printer, PrinterState.Finish, 49);
             await App.Until(() => !plug.IsOn);
+            // The plug is off before the handler disarms: wait until it has handled the message.
+            await App.Processed();
             Assert.False(MQTT.PowerOffTricker.ContainsKey(printer.PrinterId));
         }
     }
