@@ -22,6 +22,9 @@ namespace LocalBackend.Tests
             var cam = await (await App.Http.PostAsJsonAsync("api/cams", new Cam { Path = "rtsp://backup" })).Content.ReadFromJsonAsync<Cam>();
             var zip = await App.Http.GetByteArrayAsync("api/backup/create");
             (await App.Http.DeleteAsync($"api/cams/{cam!.CamId}")).EnsureSuccessStatusCode();
+            // A failed upload left its file in the import folder.
+            Directory.CreateDirectory(Path.Combine(DataContext.DataPath, "import"));
+            File.WriteAllText(Path.Combine(DataContext.DataPath, "import", "bad.zip"), "not a zip");
             var upload = new MultipartFormDataContent { { new ByteArrayContent(zip), "file", "data.zip" } };
             (await App.Http.PostAsync("api/backup/upload", upload)).EnsureSuccessStatusCode();
 

@@ -30,7 +30,7 @@ namespace LocalBackend.Tests
         public async Task DetectedSpoolIsBookedToTheScaleAndAnUnknownOneCreated()
         {
             var position = App.Add(new FilamentStorePosition { FilamentStoreId = App.Add(new FilamentStore()).FilamentStoreId });
-            var spool = App.Add(new FilamentSpool { Nfc = "known", Identifier = "12", Weight = 500, FilamentType = new() { Color = "blue" }, FilamentStorePositionId = position.FilamentStorePositionId });
+            var spool = App.Add(new FilamentSpool { Nfc = "known", Identifier = "12", Weight = 500, WeightNew = 750, FilamentType = new() { Color = "blue" }, FilamentStorePositionId = position.FilamentStorePositionId });
             var other = App.Add(new FilamentScale { Description = "other", FilamentSpoolId = spool.FilamentSpoolId });
             var scale = App.Add(new FilamentScale { Description = "detect" });
             var updates = App.Messages("event/spool/update").Count;
@@ -39,6 +39,7 @@ namespace LocalBackend.Tests
             await App.Publish("server/scale/event", new MqttScaleEvent { ScaleEvent = ScaleEvent.DetectSpool, ScaleId = "detect", Nfc = "known" });
             Assert.Contains("\"Identifier\":12", await App.Message("scale/detect/datain/spool"));
             Assert.Contains("\"color\":\"blue\"", await App.Message("scale/detect/datain/spool"));
+            Assert.Contains("\"weight_new\":750", await App.Message("scale/detect/datain/spool"));
             using (var context = new DataContext())
             {
                 Assert.Equal(spool.FilamentSpoolId, context.FilamentScales.Find(scale.FilamentScaleId)!.FilamentSpoolId);
@@ -77,11 +78,15 @@ namespace LocalBackend.Tests
         public async Task SettingsRequestIsAnsweredWithThePrinterAndItsCamera()
         {
             var printer = App.Add(new Printer { Cam = new() { Path = "rtsp://settings" } });
+            // A reconnect attempt that fails, as while the broker is down, adds no second handler.
+            await Assert.ThrowsAnyAsync<Exception>(() => App.Mqtt.ConnectClient("localhost"));
 
             await App.Publish("server/datain/", new MqttPrinterSettings { PrinterId = printer.PrinterId });
 
             var json = await App.Message($"printer/{printer.PrinterId}/datain/settings");
             Assert.Equal("rtsp://settings", JsonConvert.DeserializeObject<Printer>(json)!.Cam!.Path);
+            await App.Processed();
+            Assert.Single(App.Messages($"printer/{printer.PrinterId}/datain/settings"));
         }
 
         [Fact]
@@ -95,6 +100,11 @@ namespace LocalBackend.Tests
             await App.Status(printer, 0);
             await App.Status(printer, PrinterState.Printing);
             var started = JsonConvert.DeserializeObject<PrintJobLog>(await App.Message($"printJobLog/{printer.PrinterId}"))!;
+            // The program's own publishes under printer/ are no status: the settings don't end the print.
+            await App.Publish("server/datain/", new MqttPrinterSettings { PrinterId = printer.PrinterId });
+            await App.Message($"printer/{printer.PrinterId}/datain/settings");
+            await App.Processed();
+            Assert.Single(App.Messages($"printJobLog/{printer.PrinterId}"));
             MQTT.ScalePuffer["job"].Enqueue(new ScaleDataPuffer { TimeStamp = DateTime.Now, Value = 700 });
             await App.Status(printer, PrinterState.Finish);
             var finished = JsonConvert.DeserializeObject<PrintJobLog>(await App.Message($"printJobLog/{printer.PrinterId}", 2))!;

@@ -47,11 +47,12 @@ namespace LocalBackend.Connection
         public async Task ConnectClient(string server)
         {
             var mqttClientOptions = new MqttClientOptionsBuilder().WithTcpServer(server).Build();
-            MqttClient.ApplicationMessageReceivedAsync += async e => await MqttApplicationMessageReceivedevent(e);
+            MqttClient.ApplicationMessageReceivedAsync -= MqttApplicationMessageReceivedevent;
+            MqttClient.ApplicationMessageReceivedAsync += MqttApplicationMessageReceivedevent;
             var response = await MqttClient.ConnectAsync(mqttClientOptions, CancellationToken.None);
             await MqttClient.SubscribeAsync("server/#", MqttQualityOfServiceLevel.AtLeastOnce);
             await MqttClient.SubscribeAsync("scale/#", MqttQualityOfServiceLevel.AtLeastOnce);
-            await MqttClient.SubscribeAsync("printer/#", MqttQualityOfServiceLevel.AtLeastOnce);
+            await MqttClient.SubscribeAsync(new MqttTopicFilterBuilder().WithTopic("printer/#").WithAtLeastOnceQoS().WithNoLocal().Build());
             var mqttSubscribeOptions = MqttFactory.CreateSubscribeOptionsBuilder().Build();
             Console.WriteLine("The MQTT client is connected.");
         }
@@ -84,7 +85,7 @@ namespace LocalBackend.Connection
             });
         }
 
-        public void SendSpoolToScale(string scaleDescription, int Identifier, int offset, string color, string manufacturer, string description, int weightNew)
+        public async Task SendSpoolToScale(string scaleDescription, int Identifier, int offset, string color, string manufacturer, string description, int weightNew)
         {
             var payLoad = new
             {
@@ -96,7 +97,7 @@ namespace LocalBackend.Connection
                 color
             };
             var json = JsonConvert.SerializeObject(payLoad);
-            MqttClient.PublishStringAsync("scale/" + scaleDescription + "/datain/spool", json);
+            await MqttClient.PublishStringAsync("scale/" + scaleDescription + "/datain/spool", json);
         }
 
         /// <summary>
@@ -197,7 +198,7 @@ namespace LocalBackend.Connection
                 {
                     var payload = e.ApplicationMessage.ConvertPayloadToString();
                     var scaleEvent = JsonConvert.DeserializeObject<MqttScaleEvent>(payload);
-                    var context = new DataContext();
+                    using var context = new DataContext();
                     switch (scaleEvent.ScaleEvent)
                     {
                         case ScaleEvent.RemoveSpool:
@@ -255,8 +256,8 @@ namespace LocalBackend.Connection
                                 SpoolBookingFunc.FilamentSpoolBooking(filamentBookingOld);
                                 try
                                 {
-                                    MqttClient.PublishStringAsync("event/spool/update", "{}");
-                                    SendSpoolToScale(scale.Description, int.Parse(spool.Identifier), spool.WeightOffset ?? -1, spool.FilamentType?.Color ?? "", spool.FilamentType?.Manufacturer ?? "", spool.FilamentType?.Description ?? "", scale.FilamentSpoolId ?? -1);
+                                    await MqttClient.PublishStringAsync("event/spool/update", "{}");
+                                    await SendSpoolToScale(scale.Description, int.Parse(spool.Identifier), spool.WeightOffset ?? -1, spool.FilamentType?.Color ?? "", spool.FilamentType?.Manufacturer ?? "", spool.FilamentType?.Description ?? "", spool.WeightNew);
 
                                 }
                                 catch (Exception ex)
@@ -272,7 +273,7 @@ namespace LocalBackend.Connection
                             // The oldest buffered reading, up to about 9 seconds old, is taken as
                             // the spool weight. With no readings, the stored weight stays
                             // unchanged.
-                            var weight = ScalePuffer[scaleEx.Description].FirstOrDefault()?.Value;
+                            var weight = ScalePuffer.GetValueOrDefault(scaleEx.Description)?.FirstOrDefault()?.Value;
                             // The empty scale, together with the spool currently on the scale,
                             // books the spool off that scale.
                             var filamentBooking = new FilamentBooking
@@ -291,11 +292,11 @@ namespace LocalBackend.Connection
                             }
                             SpoolBookingFunc.FilamentSpoolBooking(filamentBooking);
 
-                            MqttClient.PublishStringAsync("event/spool/update", "{}");
+                            await MqttClient.PublishStringAsync("event/spool/update", "{}");
 
                             // Identifier -1 with empty texts and zeros tells the scale that no
                             // spool is loaded.
-                            SendSpoolToScale(scaleEx.Description, -1, 0, "", "", "", 0);
+                            await SendSpoolToScale(scaleEx.Description, -1, 0, "", "", "", 0);
                             break;
                         default:
                             break;
@@ -389,7 +390,7 @@ namespace LocalBackend.Connection
                 Console.WriteLine("start load settings.");
                 var payload = e.ApplicationMessage.ConvertPayloadToString();
                 var settings = JsonConvert.DeserializeObject<MqttPrinterSettings>(payload);
-                var cotext = new DataContext();
+                using var cotext = new DataContext();
                 // The printer is sent with its camera included; if no printer matches the id,
                 // "null" is published.
                 var printer = cotext.Printers.Include(x=>x.Cam).Where(x=>x.PrinterId==settings.PrinterId).FirstOrDefault();

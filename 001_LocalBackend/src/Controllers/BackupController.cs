@@ -55,7 +55,7 @@ namespace LocalBackend.Controllers
             // Bei bedarf Importfolder löschen
             if (Directory.Exists(path))
             {
-                Directory.Delete(path, false);
+                Directory.Delete(path, true);
             }
 
             // Import Folder erstellen

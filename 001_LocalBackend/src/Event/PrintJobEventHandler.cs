@@ -26,7 +26,7 @@ namespace LocalBackend.Event
                 PrinterId = e.PrinterId
             };
 
-            DataContext context = new DataContext();
+            using DataContext context = new DataContext();
             var printer = context.Printers.Include(x => x.FilamentScale).Where(x => x.PrinterId == e.PrinterId).FirstOrDefault();
 
             var current = context.PrintJobLogs.OrderBy(x => x.Created).Where(x => x.PrinterId == e.PrinterId).LastOrDefault();
@@ -85,7 +85,7 @@ namespace LocalBackend.Event
         private async void MQTT_OnPrintFinised(object sender, Model.Helper.Mqtt.MQTTPrinterEvent e)
         {
             MQTT mqtt = (MQTT)sender;
-            DataContext context = new DataContext();
+            using DataContext context = new DataContext();
 
             var printer = context.Printers.AsNoTracking().Include(x => x.FilamentScale).ThenInclude(x => x.FilamentSpool).ThenInclude(x => x.FilamentType).Where(x => x.PrinterId == e.PrinterId).FirstOrDefault();
             var fil = 0;

@@ -29,7 +29,7 @@ public class KlipperController : ControllerBase
 
         try
         {
-            var client = new RestClient("http://" + printer.Ip + "/");
+            using var client = new RestClient("http://" + printer.Ip + "/");
             var request = new RestRequest("/printer/print/cancel", Method.Get);
             // Sent as POST whatever the request's own method; failures are swallowed, so Ok means
             // only that the IP was known.
