@@ -69,7 +69,7 @@ namespace LocalBackend.Tests
             await App.Until(() => !plug.IsOn);
             // The plug is off before the handler disarms: wait until it has handled the message.
             await App.Processed();
-            Assert.False(MQTT.PowerOffTricker.ContainsKey(printer.PrinterId));
+            Assert.False(MQTT.PowerOffTrigger.ContainsKey(printer.PrinterId));
         }
     }
 }

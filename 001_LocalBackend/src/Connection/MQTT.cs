@@ -39,16 +39,16 @@ namespace LocalBackend.Connection
         /// Armed power-off temperature threshold per printer id; an entry exists only between print
         /// end and switch-off.
         /// </summary>
-        public static Dictionary<int, int> PowerOffTricker { get; set; } = new();
+        public static Dictionary<int, int> PowerOffTrigger { get; set; } = new();
         public static Dictionary<int, int> PrinterJobFlag { get; set; } = new();
 
         public static event EventHandler<MQTTPrinterEvent>? OnPrintStart;
-        public static event EventHandler<MQTTPrinterEvent>? OnPrintFinised;
+        public static event EventHandler<MQTTPrinterEvent>? OnPrintFinished;
         public async Task ConnectClient(string server)
         {
             var mqttClientOptions = new MqttClientOptionsBuilder().WithTcpServer(server).Build();
-            MqttClient.ApplicationMessageReceivedAsync -= MqttApplicationMessageReceivedevent;
-            MqttClient.ApplicationMessageReceivedAsync += MqttApplicationMessageReceivedevent;
+            MqttClient.ApplicationMessageReceivedAsync -= MqttApplicationMessageReceivedEvent;
+            MqttClient.ApplicationMessageReceivedAsync += MqttApplicationMessageReceivedEvent;
             var response = await MqttClient.ConnectAsync(mqttClientOptions, CancellationToken.None);
             await MqttClient.SubscribeAsync("server/#", MqttQualityOfServiceLevel.AtLeastOnce);
             await MqttClient.SubscribeAsync("scale/#", MqttQualityOfServiceLevel.AtLeastOnce);
@@ -188,7 +188,7 @@ namespace LocalBackend.Connection
             await MqttClient.PublishStringAsync($"printJobLog/{printJobLog.PrinterId}", json);
         }
 
-        private async Task MqttApplicationMessageReceivedevent(MqttApplicationMessageReceivedEventArgs e)
+        private async Task MqttApplicationMessageReceivedEvent(MqttApplicationMessageReceivedEventArgs e)
         {
             // Scale events are handled in their own try block, so a bad payload is logged and does
             // not stop processing.
@@ -334,12 +334,12 @@ namespace LocalBackend.Connection
                 if (oldStatus != null && oldStatus.Status == PrinterState.Printing && status.Status != PrinterState.Printing)
                 {
                     PrinterJobFlag[status.PrinterId] = 0;
-                    OnPrintFinised.Invoke(this, new MQTTPrinterEvent { PrinterId = status.PrinterId, PrinterState = PrinterState.Finish });
+                    OnPrintFinished.Invoke(this, new MQTTPrinterEvent { PrinterId = status.PrinterId, PrinterState = PrinterState.Finish });
                     var context = new DataContext();
                     try
                     {
                         var printer = context.Printers.AsNoTracking().FirstOrDefault(x => x.PrinterId == status.PrinterId);
-                        if (printer is { PowerAutoOff: 1 }) PowerOffTricker[oldStatus.PrinterId] = printer.PowerAutoOffTemp;
+                        if (printer is { PowerAutoOff: 1 }) PowerOffTrigger[oldStatus.PrinterId] = printer.PowerAutoOffTemp;
                     }
                     finally
                     {
@@ -351,7 +351,7 @@ namespace LocalBackend.Connection
                 // temperature of the previous message has dropped below the armed threshold. For
                 // example, with a threshold of 50 and a nozzle at 48, it switches off; at 60 it
                 // waits for later messages.
-                if (oldStatus != null && status.Status == PrinterState.Finish && PowerOffTricker.TryGetValue(status.PrinterId, out var powerOffTemp) && powerOffTemp > oldStatus.Nozzle)
+                if (oldStatus != null && status.Status == PrinterState.Finish && PowerOffTrigger.TryGetValue(status.PrinterId, out var powerOffTemp) && powerOffTemp > oldStatus.Nozzle)
                 {
                     {
                         var context = new DataContext();
@@ -362,8 +362,8 @@ namespace LocalBackend.Connection
                             {
                                 try
                                 {
-                                    var tasomotaCommands = new TasmotaCommands(printer.Power);
-                                    await tasomotaCommands.SwitchOff();
+                                    var tasmotaCommands = new TasmotaCommands(printer.Power);
+                                    await tasmotaCommands.SwitchOff();
                                 }
                                 catch (Exception ex)
                                 {
@@ -371,7 +371,7 @@ namespace LocalBackend.Connection
 
                                 // Disarming after the attempt means the plug is switched at most
                                 // once per finished print, even when SwitchOff threw.
-                                PowerOffTricker.Remove(printer.PrinterId);
+                                PowerOffTrigger.Remove(printer.PrinterId);
                             }
                         }
                         finally
@@ -390,10 +390,10 @@ namespace LocalBackend.Connection
                 Console.WriteLine("start load settings.");
                 var payload = e.ApplicationMessage.ConvertPayloadToString();
                 var settings = JsonConvert.DeserializeObject<MqttPrinterSettings>(payload);
-                using var cotext = new DataContext();
+                using var context = new DataContext();
                 // The printer is sent with its camera included; if no printer matches the id,
                 // "null" is published.
-                var printer = cotext.Printers.Include(x=>x.Cam).Where(x=>x.PrinterId==settings.PrinterId).FirstOrDefault();
+                var printer = context.Printers.Include(x=>x.Cam).Where(x=>x.PrinterId==settings.PrinterId).FirstOrDefault();
                 var data = JsonConvert.SerializeObject(printer);
 
                 Console.WriteLine("data in settings.");

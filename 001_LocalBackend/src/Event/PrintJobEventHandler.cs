@@ -13,7 +13,7 @@ namespace LocalBackend.Event
     {
         public PrintJobEventHandler()
         {
-            MQTT.OnPrintFinised += MQTT_OnPrintFinised;
+            MQTT.OnPrintFinished += MQTT_OnPrintFinished;
             MQTT.OnPrintStart += MQTT_OnPrintStart;
         }
 
@@ -82,7 +82,7 @@ namespace LocalBackend.Event
 
 
 
-        private async void MQTT_OnPrintFinised(object sender, Model.Helper.Mqtt.MQTTPrinterEvent e)
+        private async void MQTT_OnPrintFinished(object sender, Model.Helper.Mqtt.MQTTPrinterEvent e)
         {
             MQTT mqtt = (MQTT)sender;
             using DataContext context = new DataContext();
@@ -144,13 +144,13 @@ namespace LocalBackend.Event
                     current.PowerEnd = (decimal)DataCenter.Power[(int)printer.PowerId].State.StatusSNS.ENERGY.Total;
 
                     var strCost = context.Settings.Where(x => x.Type == SettingType.PowerConst).FirstOrDefault()?.Value ?? "";
-                    decimal electrryekWh = 0.35m;
-                    if (decimal.TryParse(strCost, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out decimal parsedkWh))
-                        electrryekWh = parsedkWh;
+                    decimal pricePerKWh = 0.35m;
+                    if (decimal.TryParse(strCost, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out decimal parsedPricePerKWh))
+                        pricePerKWh = parsedPricePerKWh;
 
                     decimal used = (decimal)(current.PowerEnd - current.PowerStart);
 
-                    current.CostPower = used * electrryekWh;
+                    current.CostPower = used * pricePerKWh;
                 }
             }
             catch (Exception ex)
