@@ -49,11 +49,10 @@ namespace LocalBackend.Connection
             var mqttClientOptions = new MqttClientOptionsBuilder().WithTcpServer(server).Build();
             MqttClient.ApplicationMessageReceivedAsync -= MqttApplicationMessageReceivedEvent;
             MqttClient.ApplicationMessageReceivedAsync += MqttApplicationMessageReceivedEvent;
-            var response = await MqttClient.ConnectAsync(mqttClientOptions, CancellationToken.None);
+            await MqttClient.ConnectAsync(mqttClientOptions, CancellationToken.None);
             await MqttClient.SubscribeAsync("server/#", MqttQualityOfServiceLevel.AtLeastOnce);
             await MqttClient.SubscribeAsync("scale/#", MqttQualityOfServiceLevel.AtLeastOnce);
             await MqttClient.SubscribeAsync(new MqttTopicFilterBuilder().WithTopic("printer/#").WithAtLeastOnceQoS().WithNoLocal().Build());
-            var mqttSubscribeOptions = MqttFactory.CreateSubscribeOptionsBuilder().Build();
             Console.WriteLine("The MQTT client is connected.");
         }
 

@@ -48,7 +48,7 @@ namespace LocalBackend.Event
                     var data = MQTT.ScalePuffer.Where(x => x.Key == printer.FilamentScale.Description).FirstOrDefault().Value;
                     if (data != null)
                     {
-                        printerPrintJob.FilamentStart = (decimal)data.Last().Value;
+                        printerPrintJob.FilamentStart = data.Last().Value;
                     }
                     printerPrintJob.FilamentSpoolId = printer.FilamentScale.FilamentSpoolId;
                 }
@@ -94,7 +94,7 @@ namespace LocalBackend.Event
                 var data = MQTT.ScalePuffer.Where(x => x.Key == printer.FilamentScale.Description).FirstOrDefault().Value;
                 if (data != null)
                 {
-                    fil = (int)data.Last().Value;
+                    fil = data.Last().Value;
                 }
             }
 
@@ -105,7 +105,7 @@ namespace LocalBackend.Event
                 return;
 
             current.TimeEnd = DateTime.Now;
-            current.FilamentEnd = (decimal)fil;
+            current.FilamentEnd = fil;
 
             current.IsFinished = 1;
 
@@ -124,7 +124,7 @@ namespace LocalBackend.Event
 
                                 int used = (int)current.FilamentStart.Value - fil;
 
-                                current.CostFilament = cost * (decimal)used / (decimal?)printer?.FilamentScale?.FilamentSpool?.WeightNew;
+                                current.CostFilament = cost * used / printer?.FilamentScale?.FilamentSpool?.WeightNew;
                             }
                         }
                     }

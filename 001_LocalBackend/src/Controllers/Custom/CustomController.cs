@@ -27,7 +27,7 @@ public class CustomController : ControllerBase
         // Clears focus from every file group first, so that afterwards at most one group holds
         // Focus == 1.
         var groups = await _context.FileGroups.Where(x => x.Focus == 1).ToListAsync();
-        foreach (var@group in groups)
+        foreach (var group in groups)
         {
             group.Focus = 0;
         }
@@ -35,13 +35,11 @@ public class CustomController : ControllerBase
         // Saved before the lookup, so an unknown fileGroupId still leaves no group in focus.
         await _context.SaveChangesAsync();
         var data = await _context.FileGroups.Where(x => x.FileGroupId == fileGroupId).FirstOrDefaultAsync();
-        FileGroup x;
         try
         {
-            x= data;
             // When fileGroupId matches nothing, data is null and this throws; the catch swallows
             // it and the call still returns printer groups.
-            x.Focus = 1;
+            data.Focus = 1;
         }
         catch (Exception e)
         {

@@ -33,7 +33,7 @@ public class KlipperController : ControllerBase
             var request = new RestRequest("/printer/print/cancel", Method.Get);
             // Sent as POST whatever the request's own method; failures are swallowed, so Ok means
             // only that the IP was known.
-            var response = await client.PostAsync(request);
+            await client.PostAsync(request);
         }
         catch (Exception e)
         {
