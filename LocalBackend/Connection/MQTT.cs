@@ -234,7 +234,7 @@ namespace LocalBackend.Connection
 
                                 // Only the scale and spool are meaningful here; the empty position
                                 // and printer objects just fill the booking's required members.
-                                var filamentBookingOld = new FilamentBooking
+                                var filamentBookingToScale = new FilamentBooking
                                 {
                                     FilamentScale = scale,
                                     FilamentSpool = spool,
@@ -252,7 +252,7 @@ namespace LocalBackend.Connection
                                     TimeStamp = DateTime.Now,
                                     Value = int.Parse(spool.Weight.ToString())
                                 });
-                                SpoolBookingFunc.FilamentSpoolBooking(filamentBookingOld);
+                                SpoolBookingFunc.FilamentSpoolBooking(filamentBookingToScale);
                                 try
                                 {
                                     await MqttClient.PublishStringAsync("event/spool/update", "{}");
